@@ -45,3 +45,21 @@ public sealed class TelnevexConnectorEntregaResult
     [JsonPropertyName("mensagem")]
     public string Mensagem { get; set; } = string.Empty;
 }
+
+public sealed class TelnevexConnectorSessionValidation
+{
+    [JsonPropertyName("validado")]
+    public bool Validado { get; set; }
+
+    [JsonPropertyName("mensagem")]
+    public string Mensagem { get; set; } = string.Empty;
+}
+
+public sealed class TelnevexConnectorBrowserState
+{
+    [JsonPropertyName("aberto")]
+    public bool Aberto { get; set; }
+
+    [JsonPropertyName("mensagem")]
+    public string Mensagem { get; set; } = string.Empty;
+}

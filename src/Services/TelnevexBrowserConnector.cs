@@ -104,7 +104,7 @@ public sealed class TelnevexBrowserConnector
             return;
         }
 
-        var browserPath = ChromePaths.FirstOrDefault(File.Exists);
+        var browserPath = new[] { _options.ChromePath, _options.EdgePath }.Concat(ChromePaths).FirstOrDefault(File.Exists);
         if (string.IsNullOrWhiteSpace(browserPath))
         {
             throw new FileNotFoundException("Chrome ou Edge não encontrado nesta máquina.");
