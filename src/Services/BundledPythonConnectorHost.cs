@@ -46,7 +46,8 @@ public sealed class BundledPythonConnectorHost : IDisposable
         startInfo.Environment["CONNECTOR_LOG_LEVEL"] = _options.ConnectorLogLevel;
         startInfo.Environment["CONNECTOR_HTTP_IMPERSONATE"] = _options.ConnectorHttpImpersonate;
 
-        _process?.Dispose();
+        // A process of ours that is still up but no longer listens is ended before the new start.
+        Dispose();
         _process = Process.Start(startInfo)
             ?? throw new InvalidOperationException("Não foi possível iniciar o conector local.");
 
