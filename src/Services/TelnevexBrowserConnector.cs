@@ -156,11 +156,19 @@ public sealed class TelnevexBrowserConnector
 
     private async Task<List<DebugTab>> GetTabsAsync(CancellationToken cancellationToken)
     {
-        var tabs = await _httpClient.GetFromJsonAsync<List<DebugTab>>(
-            $"http://127.0.0.1:{_options.BrowserDebugPort}/json",
-            cancellationToken);
+        try
+        {
+            var tabs = await _httpClient.GetFromJsonAsync<List<DebugTab>>(
+                $"http://127.0.0.1:{_options.BrowserDebugPort}/json",
+                cancellationToken);
 
-        return tabs ?? [];
+            return tabs ?? [];
+        }
+        catch (HttpRequestException)
+        {
+            // The browser is not listening yet, or was closed: no tabs this poll.
+            return [];
+        }
     }
 
     /// <summary>
@@ -187,6 +195,11 @@ public sealed class TelnevexBrowserConnector
         while (socket.State == WebSocketState.Open)
         {
             var message = await ReceiveStringAsync(socket, cancellationToken);
+            if (message.Length == 0)
+            {
+                break;
+            }
+
             using var document = JsonDocument.Parse(message);
             var root = document.RootElement;
             // Events and replies to other requests are skipped; only the reply with id 1 is used.
@@ -239,6 +252,11 @@ public sealed class TelnevexBrowserConnector
         while (socket.State == WebSocketState.Open)
         {
             var message = await ReceiveStringAsync(socket, cancellationToken);
+            if (message.Length == 0)
+            {
+                break;
+            }
+
             using var document = JsonDocument.Parse(message);
             var root = document.RootElement;
             // Only the reply matching id 2 counts; a missing or non-string value yields an empty
@@ -280,8 +298,7 @@ public sealed class TelnevexBrowserConnector
             result = await socket.ReceiveAsync(buffer, cancellationToken);
             if (result.MessageType == WebSocketMessageType.Close)
             {
-                // A close frame yields an empty string, and JsonDocument.Parse throws on it in the
-                // callers.
+                // A close frame yields an empty string, which the callers treat as no reply.
                 return string.Empty;
             }
 

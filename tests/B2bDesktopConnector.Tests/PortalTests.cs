@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.WebSockets;
+using System.Text;
 using brarilia.B2bDesktopConnector.Configuration;
 using brarilia.B2bDesktopConnector.Models;
 using brarilia.B2bDesktopConnector.Services;
@@ -104,5 +106,53 @@ public class PortalTests(PortalFixture portal) : IClassFixture<PortalFixture>
 
         var refused = await ProcessarAsync("1002", "");
         Assert.Equal(("erro", "[Etapa: preenchimento] O portal retornou erros ao processar as notas."), (refused.Status, refused.Mensagem));
+    }
+}
+
+public class CaptureTests
+{
+    private static Task<B2bCookieCaptureResult> CaptureAsync(int debugPort) =>
+        new TelnevexBrowserConnector(Options.Create(new BrariLiaDesktopOptions
+        {
+            ChromePath = "/bin/true",
+            BrowserDebugPort = debugPort,
+            ConnectTimeoutSeconds = 3
+        })).ConnectAndCaptureAsync(null, CancellationToken.None);
+
+    [Fact]
+    public async Task Capture_keeps_polling_until_timeout_while_the_browser_is_not_ready()
+    {
+        // The started browser is not listening on the debug port yet.
+        var notListening = CaptureAsync(TestSupport.FreePort());
+
+        // A logged-in tab whose debug socket closes before it replies, as when the tab navigates.
+        var port = TestSupport.FreePort();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        listener.Start();
+        _ = ServeTabWhoseSocketClosesAsync(listener, port);
+
+        foreach (var capture in await Task.WhenAll(notListening, CaptureAsync(port)))
+        {
+            Assert.Equal((false, "Timeout aguardando login no B2B (3s)."), (capture.Success, capture.Message));
+        }
+    }
+
+    private static async Task ServeTabWhoseSocketClosesAsync(HttpListener listener, int port)
+    {
+        while (listener.IsListening)
+        {
+            var context = await listener.GetContextAsync();
+            if (context.Request.IsWebSocketRequest)
+            {
+                var socket = (await context.AcceptWebSocketAsync(null)).WebSocket;
+                await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+                continue;
+            }
+
+            await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(
+                $$"""[{"url":"http://www.telnevex-parceiro.com.br/Portal/PortalTelnevex.aspx","webSocketDebuggerUrl":"ws://127.0.0.1:{{port}}/devtools/page/1"}]"""));
+            context.Response.Close();
+        }
     }
 }
