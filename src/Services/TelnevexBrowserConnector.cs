@@ -19,7 +19,7 @@ public sealed class TelnevexBrowserConnector
 {
     private const string Domain = "telnevex-parceiro.com.br";
     private static readonly string[] LoginDoneMarkers = { "PortalTelnevex", "AceiteTransportador", "BoasVindas" };
-    private static readonly string[] ChromePaths =
+    private static readonly string[] BrowserPaths =
     {
         @"C:\Program Files\Google\Chrome\Application\chrome.exe",
         @"C:\Program Files (x86)\Google\Chrome\Application\chrome.exe",
@@ -104,7 +104,7 @@ public sealed class TelnevexBrowserConnector
             return;
         }
 
-        var browserPath = new[] { _options.ChromePath, _options.EdgePath }.Concat(ChromePaths).FirstOrDefault(File.Exists);
+        var browserPath = new[] { _options.ChromePath, _options.EdgePath }.Concat(BrowserPaths).FirstOrDefault(File.Exists);
         if (string.IsNullOrWhiteSpace(browserPath))
         {
             throw new FileNotFoundException("Chrome ou Edge não encontrado nesta máquina.");
