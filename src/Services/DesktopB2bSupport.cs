@@ -48,9 +48,9 @@ internal static class DesktopB2bSupport
             UseCookies = true,
             AllowAutoRedirect = true,
             AutomaticDecompression =
-                System.Net.DecompressionMethods.GZip
-                | System.Net.DecompressionMethods.Deflate
-                | System.Net.DecompressionMethods.Brotli
+                DecompressionMethods.GZip
+                | DecompressionMethods.Deflate
+                | DecompressionMethods.Brotli
         };
 
         // Timeout of 150 s per request. When it expires, the call throws rather than returning a

@@ -184,7 +184,7 @@ public sealed class TelnevexBrowserConnector
             method = "Network.getCookies",
             @params = new
             {
-                urls = new[] { "https://www.telnevex-parceiro.com.br", "https://telnevex-parceiro.com.br" }
+                urls = new[] { $"https://www.{Domain}", $"https://{Domain}" }
             }
         });
 
@@ -209,10 +209,7 @@ public sealed class TelnevexBrowserConnector
             }
 
             var cookies = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            var result = root.GetProperty("result");
-            var cookieArray = result.GetProperty("cookies");
-
-            foreach (var cookie in cookieArray.EnumerateArray())
+            foreach (var cookie in root.GetProperty("result").GetProperty("cookies").EnumerateArray())
             {
                 var domain = cookie.GetProperty("domain").GetString() ?? string.Empty;
                 if (!domain.Contains(Domain, StringComparison.OrdinalIgnoreCase))
